@@ -133,8 +133,8 @@ public class ConfigurableJoint : Joint
 }
 
 public struct JointDrive { public float positionSpring, positionDamper, maximumForce; }
-public enum ConfigurableJointMotion { Locked, Limited, Free }
-public enum JointProjectionMode { None, PositionAndRotation }
+public enum ConfigurableJointMotion { Locked, Free }
+public enum JointProjectionMode { None }
 
 public struct Vector3
 {

@@ -60,7 +60,9 @@ public class CoreTests
         Frames(1);
         Level.Left.Target.position -= new Vector3(apart / 2, 0, 0);
         Level.Right.Target.position += new Vector3(apart / 2, 0, 0);
-        Pull(part, 0f, frames);
+        Frames(frames);
+        Level.Left.Grabber.GrabbedTarget = Level.Right.Grabber.GrabbedTarget = null;
+        Frames(1);
     }
 
     [Fact]
