@@ -152,15 +152,14 @@ public partial class Core : MelonMod
 
         // The left hand serves as the blade and the right hand's body is passed separately, so the
         // slice knows which physics body holds each side.
-        var bladeRb = ((HexaHandsBase)l).RigidBody;
+        var bladeRb = l.RigidBody;
         var bladeColls = bladeRb != null ? bladeRb.GetComponentsInChildren<Collider>() : null;
         // The native call needs an Il2Cpp array, so the managed collider list is copied item by
         // item; without a hand body it is empty.
         var blade = new Il2CppReferenceArray<Collider>(bladeColls != null ? bladeColls.Length : 0);
         for (var i = 0; bladeColls != null && i < bladeColls.Length; i++) blade[i] = bladeColls[i];
 
-        bridge.SliceColliderBridge(plane, pos, along * 2f, bladeRb, blade,
-            ((HexaHandsBase)r).RigidBody, 0.3f);
+        bridge.SliceColliderBridge(plane, pos, along * 2f, bladeRb, blade, r.RigidBody, 0.3f);
         try { npc.DismemberDetected(_damage.Value, StickHealth.DamageType.Melee, bridge.damageRegion, bridge); }
         catch (Exception e) { LoggerInstance.Warning("DismemberDetected: " + e.Message); }
         LoggerInstance.Msg($"Ripped '{part.name}' in half (pulled apart {pull:F2} m)");
