@@ -319,8 +319,8 @@ public partial class Core : MelonMod
             if (c == null) continue;
             // TryCast tests the native type, which a managed type check would not see through the
             // interop wrapper.
-            var drives = c.TryCast<ActRagJoint>() != null || c.TryCast<ActRagHipJoint>() != null;
-            if (drives || c.TryCast<Il2Cpp.StickJointBreaker>() != null) c.enabled = false;
+            if (c.TryCast<ActRagJoint>() != null || c.TryCast<ActRagHipJoint>() != null
+                || c.TryCast<Il2Cpp.StickJointBreaker>() != null) c.enabled = false;
         }
     }
 
