@@ -132,7 +132,11 @@ public class CoreTests
     public void PullingControllersApartSplitsThePart()
     {
         Stretch("Thigh_R", 0.3f, 6);
-        Assert.Equal(1f, Level.Parts["Thigh_R"].GetComponent<ColliderBridge>().slicedBy.Value.normal.x, 3);
+        var bridge = Level.Parts["Thigh_R"].GetComponent<ColliderBridge>();
+        Assert.Equal(1f, bridge.slicedBy.Value.normal.x, 3);
+        // gore: artery, a sound per side, blood puff
+        Assert.True(bridge.arteryCut && bridge.slashSounds == 2);
+        Assert.True(Level.Npc.GetComponentsInChildren<ParticleSystem>(true).Single().isPlaying);
         Assert.Equal(40f, Level.Npc.health);
         Assert.Contains("Ripped 'Thigh_R' in half", _log.ToString());
     }
